@@ -11,7 +11,8 @@ namespace SourceBhop.Example;
 
 /// <summary>
 /// The host's part, as the game and BepInEx play it: builds the stand-in world, loads the plug-in,
-/// then plays frames of 0.02 s from lines read on standard input and prints one line for each.
+/// then plays frames of 0.02 s from lines read on standard input and prints one line for each,
+/// ending with the speedometer label that the last frame drew.
 /// </summary>
 internal static class Host
 {
@@ -98,8 +99,10 @@ internal static class Host
         {
             throw new FormatException("unknown command");
         }
-        return string.Format(CultureInfo.InvariantCulture, "frame={0} speed={1:0.00} height={2:0.00} stamina={3:0.00} health={4}",
-            Time.frameCount, Speed(), Player.transform.position.y, SprintMeter.GetValue(Player), Player.health);
+        string hud = GUI.Labels.Count == 0 ? "hidden" : string.Format(CultureInfo.InvariantCulture, "\"{0}\"@({1},{2})",
+            GUI.Labels[0].Text, GUI.Labels[0].Position.x, GUI.Labels[0].Position.y);
+        return string.Format(CultureInfo.InvariantCulture, "frame={0} speed={1:0.00} height={2:0.00} stamina={3:0.00} health={4} hud={5}",
+            Time.frameCount, Speed(), Player.transform.position.y, SprintMeter.GetValue(Player), Player.health, hud);
     }
 
     internal static float Speed()

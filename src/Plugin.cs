@@ -1,8 +1,10 @@
+using System.Globalization;
 using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using GameNetcodeStuff;
 using HarmonyLib;
+using UnityEngine;
 
 namespace SourceBhop;
 
@@ -29,6 +31,8 @@ internal sealed class Plugin : BaseUnityPlugin
     internal static ConfigEntry<float> JumpTakeoffDelaySeconds = null!;
     internal static ConfigEntry<bool> DebugAirStrafe = null!;
     internal static ConfigEntry<bool> DebugFallDamage = null!;
+    internal static ConfigEntry<bool> ShowSpeedometer = null!;
+    internal static ConfigEntry<SpeedometerCorner> SpeedometerCorner = null!;
 
     /// <summary>
     /// Only the host moves its player this way; in a game joined as a client every hook stays
@@ -52,6 +56,8 @@ internal sealed class Plugin : BaseUnityPlugin
         JumpTakeoffDelaySeconds = Config.Bind("Jump", "JumpTakeoffDelaySeconds", 0.15f, "Seconds from pressing Jump to leaving the ground; never more than the vanilla 0.15.");
         DebugAirStrafe = Config.Bind("Debug", "DebugAirStrafe", false, "Log a trace of air strafing frames.");
         DebugFallDamage = Config.Bind("Debug", "DebugFallDamage", false, "Log hard landings and fall damage.");
+        ShowSpeedometer = Config.Bind("Speedometer", "ShowSpeedometer", true, "Show the horizontal speed on screen.");
+        SpeedometerCorner = Config.Bind("Speedometer", "SpeedometerCorner", SourceBhop.SpeedometerCorner.TopRight, "Screen corner of the speedometer: TopLeft, TopRight, BottomLeft or BottomRight.");
 
         var harmony = new Harmony(Guid);
         harmony.PatchAll(typeof(Plugin).Assembly);
@@ -60,5 +66,24 @@ internal sealed class Plugin : BaseUnityPlugin
             postfix: new HarmonyMethod(typeof(JumpCostPatch), "Postfix"));
         harmony.Patch(AccessTools.EnumeratorMoveNext(AccessTools.Method(typeof(PlayerControllerB), "PlayerJump")),
             transpiler: new HarmonyMethod(typeof(JumpTakeoffPatch), "Transpiler"));
+    }
+
+    /// <summary>
+    /// Draws the speed 10 px from the edges of the chosen corner. The corner's value picks the sides:
+    /// bit 1 is right and bit 2 is bottom, so BottomLeft (2) on a 1920 × 1080 screen is at (10, 1046).
+    /// </summary>
+    private void OnGUI()
+    {
+        const float Width = 120f;
+        const float Height = 24f;
+        const float Margin = 10f;
+        if (!ShowSpeedometer.Value || !Movement.TryGetCurrentSpeed(out float speed))
+        {
+            return;
+        }
+        int corner = (int)SpeedometerCorner.Value;
+        float x = (corner & 1) != 0 ? Screen.width - Width - Margin : Margin;
+        float y = (corner & 2) != 0 ? Screen.height - Height - Margin : Margin;
+        GUI.Label(new Rect(x, y, Width, Height), speed.ToString("0.0", CultureInfo.InvariantCulture) + " m/s");
     }
 }

@@ -1,6 +1,6 @@
 // Stand-in for the parts of Unity's UnityEngine that the mod, the game stand-in and the host call.
-// It is no engine: MonoBehaviour.PlayFrame plays one frame as Unity's player loop does, and
-// CharacterController moves against flat ground at y = 0.
+// It is no engine: MonoBehaviour.PlayFrame plays one frame as Unity's player loop does,
+// CharacterController moves against flat ground at y = 0, and GUI keeps the labels it is given.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -140,6 +140,41 @@ public static class Time
     }
 }
 
+public struct Rect
+{
+    public float x;
+    public float y;
+    public float width;
+    public float height;
+
+    public Rect(float x, float y, float width, float height)
+    {
+        this.x = x;
+        this.y = y;
+        this.width = width;
+        this.height = height;
+    }
+}
+
+/// <summary>
+/// A 1920 × 1080 screen.
+/// </summary>
+public static class Screen
+{
+    public static int width => 1920;
+    public static int height => 1080;
+}
+
+public static class GUI
+{
+    /// <summary>
+    /// Stands in for the renderer: the labels drawn in the current frame's OnGUI, in order.
+    /// </summary>
+    public static readonly List<(Rect Position, string Text)> Labels = new List<(Rect, string)>();
+
+    public static void Label(Rect position, string text) => Labels.Add((position, text));
+}
+
 public class WaitForSeconds
 {
     internal readonly float seconds;
@@ -251,7 +286,7 @@ public class MonoBehaviour : Component
     /// <summary>
     /// Plays one frame as Unity's player loop does: Update on every live behaviour, then the
     /// coroutines that are due (a null yield waits one frame, WaitForSeconds its time and at least a
-    /// frame), then LateUpdate, then OnGUI.
+    /// frame), then LateUpdate, then OnGUI, whose labels replace the last frame's.
     /// </summary>
     public static void PlayFrame(float deltaTime)
     {
@@ -269,6 +304,7 @@ public class MonoBehaviour : Component
             }
         });
         ForEachLive(behaviour => behaviour.Call("LateUpdate"));
+        GUI.Labels.Clear();
         ForEachLive(behaviour => behaviour.Call("OnGUI"));
     }
 

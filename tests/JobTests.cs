@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using SourceBhop.Example;
+using UnityEngine;
 using Xunit;
 
 namespace SourceBhop.Tests;
@@ -29,6 +30,8 @@ public class JobTests
         Plugin.JumpTakeoffDelaySeconds.Value = 0.15f;
         Plugin.DebugAirStrafe.Value = false;
         Plugin.DebugFallDamage.Value = false;
+        Plugin.ShowSpeedometer.Value = true;
+        Plugin.SpeedometerCorner.Value = SpeedometerCorner.TopRight;
         GameNetworkManager.Instance.isHostingGame = true;
         Host.Player.quickMenuManager.isMenuOpen = false;
         Host.Player.carryWeight = 1f;
@@ -150,5 +153,20 @@ public class JobTests
         });
         Assert.Contains("actualAfter=", log);
         Assert.Contains("Fall damage result: healthBefore=100 healthAfter=60 dead=False", log);
+    }
+
+    [Fact]
+    public void Speedometer_shows_the_speed_in_the_chosen_corner_and_hides_in_the_menu()
+    {
+        Host.Play("100 0 1 0 0");
+        var (position, text) = Assert.Single(GUI.Labels);
+        Assert.Equal(("5.0 m/s", 1790f, 10f), (text, position.x, position.y));
+        Plugin.SpeedometerCorner.Value = SpeedometerCorner.BottomLeft;
+        Host.Play("1 0 1 0 0");
+        (position, text) = Assert.Single(GUI.Labels);
+        Assert.Equal(("5.0 m/s", 10f, 1046f), (text, position.x, position.y));
+        Host.Play("menu on");
+        Host.Play("1 0 1 0 0");
+        Assert.Empty(GUI.Labels);
     }
 }
