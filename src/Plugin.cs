@@ -31,6 +31,7 @@ internal sealed class Plugin : BaseUnityPlugin
     internal static ConfigEntry<float> JumpTakeoffDelaySeconds = null!;
     internal static ConfigEntry<bool> DebugAirStrafe = null!;
     internal static ConfigEntry<bool> DebugFallDamage = null!;
+    internal static ConfigEntry<bool> DebugStatus = null!;
     internal static ConfigEntry<bool> ShowSpeedometer = null!;
     internal static ConfigEntry<SpeedometerCorner> SpeedometerCorner = null!;
 
@@ -40,6 +41,8 @@ internal sealed class Plugin : BaseUnityPlugin
     /// </summary>
     internal static bool NetworkRequirementReady =>
         GameNetworkManager.Instance != null && GameNetworkManager.Instance.isHostingGame;
+
+    private float _nextStatusTime;
 
     private void Awake()
     {
@@ -56,6 +59,7 @@ internal sealed class Plugin : BaseUnityPlugin
         JumpTakeoffDelaySeconds = Config.Bind("Jump", "JumpTakeoffDelaySeconds", 0.15f, "Seconds from pressing Jump to leaving the ground; never more than the vanilla 0.15.");
         DebugAirStrafe = Config.Bind("Debug", "DebugAirStrafe", false, "Log a trace of air strafing frames.");
         DebugFallDamage = Config.Bind("Debug", "DebugFallDamage", false, "Log hard landings and fall damage.");
+        DebugStatus = Config.Bind("Debug", "DebugStatus", false, "Log a status line once a second: eligibility, hook counts and speed.");
         ShowSpeedometer = Config.Bind("Speedometer", "ShowSpeedometer", true, "Show the horizontal speed on screen.");
         SpeedometerCorner = Config.Bind("Speedometer", "SpeedometerCorner", SourceBhop.SpeedometerCorner.TopRight, "Screen corner of the speedometer: TopLeft, TopRight, BottomLeft or BottomRight.");
 
@@ -66,6 +70,18 @@ internal sealed class Plugin : BaseUnityPlugin
             postfix: new HarmonyMethod(typeof(JumpCostPatch), "Postfix"));
         harmony.Patch(AccessTools.EnumeratorMoveNext(AccessTools.Method(typeof(PlayerControllerB), "PlayerJump")),
             transpiler: new HarmonyMethod(typeof(JumpTakeoffPatch), "Transpiler"));
+    }
+
+    /// <summary>
+    /// Unscaled time keeps the status coming once a second while the game is paused or slowed.
+    /// </summary>
+    private void Update()
+    {
+        if (DebugStatus.Value && Time.unscaledTime >= _nextStatusTime)
+        {
+            _nextStatusTime = Time.unscaledTime + 1f;
+            Log.LogInfo(Movement.DebugStatus());
+        }
     }
 
     /// <summary>

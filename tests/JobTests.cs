@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
 using SourceBhop.Example;
 using UnityEngine;
 using Xunit;
@@ -30,6 +32,7 @@ public class JobTests
         Plugin.JumpTakeoffDelaySeconds.Value = 0.15f;
         Plugin.DebugAirStrafe.Value = false;
         Plugin.DebugFallDamage.Value = false;
+        Plugin.DebugStatus.Value = false;
         Plugin.ShowSpeedometer.Value = true;
         Plugin.SpeedometerCorner.Value = SpeedometerCorner.TopRight;
         GameNetworkManager.Instance.isHostingGame = true;
@@ -168,5 +171,18 @@ public class JobTests
         Host.Play("menu on");
         Host.Play("1 0 1 0 0");
         Assert.Empty(GUI.Labels);
+    }
+
+    [Fact]
+    public void Debug_status_logs_each_second_while_on_and_never_while_off()
+    {
+        Plugin.DebugStatus.Value = true;
+        string[] lines = Logged(() => Host.Play("100 0 1 0 0")).Split('\n').Where(line => line.Contains("walkHook=")).ToArray();
+        int WalkHook(int line) => int.Parse(Regex.Match(lines[line], @"walkHook=(\d+)").Groups[1].Value);
+        Assert.Equal(2, lines.Length);
+        Assert.Contains("eligible=True", lines[1]);
+        Assert.True(WalkHook(1) > WalkHook(0));
+        Plugin.DebugStatus.Value = false;
+        Assert.DoesNotContain("walkHook=", Logged(() => Host.Play("100 0 1 0 0")));
     }
 }
