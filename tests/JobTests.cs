@@ -30,6 +30,7 @@ public class JobTests
         Plugin.AutoHop.Value = true;
         Plugin.JumpStaminaMultiplier.Value = 1f;
         Plugin.JumpTakeoffDelaySeconds.Value = 0.15f;
+        Plugin.AirTurnAssistRate.Value = 0f;
         Plugin.DebugAirStrafe.Value = false;
         Plugin.DebugFallDamage.Value = false;
         Plugin.DebugStatus.Value = false;
@@ -88,6 +89,23 @@ public class JobTests
         Host.Play("100 0 1 0 0");
         Host.Play("100 1 0 3 1");
         Assert.True(Host.Speed() > 6f, $"speed {Host.Speed()}");
+        Assert.True(AirTurn(90f) > AirTurn(0f) + 5f, $"turned {AirTurn(90f)} vs {AirTurn(0f)}");
+    }
+
+    /// <summary>
+    /// Degrees that the velocity turns in five air frames of strafing right while the body turns
+    /// 20° a frame, faster than the strafe alone can follow.
+    /// </summary>
+    private static float AirTurn(float turnAssistRate)
+    {
+        Plugin.AirTurnAssistRate.Value = turnAssistRate;
+        Host.Play("100 0 1 0 0");
+        Host.Play("12 0 1 0 1");
+        float yaw = Host.Player.transform.eulerAngles.y;
+        Host.Play("5 1 0 20 1");
+        Vector3 velocity = Host.Player.thisController.velocity;
+        Host.Play("100 0 0 0 0");
+        return Mathf.DeltaAngle(yaw, Mathf.Atan2(velocity.x, velocity.z) * Mathf.Rad2Deg);
     }
 
     [Fact]
