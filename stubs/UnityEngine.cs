@@ -229,9 +229,11 @@ public class Transform
         set => _eulerAngles = new Vector3(Mathf.Repeat(value.x, 360f), Mathf.Repeat(value.y, 360f), Mathf.Repeat(value.z, 360f));
     }
 
-    public Vector3 right => Quaternion.Euler(_eulerAngles.x, _eulerAngles.y, _eulerAngles.z) * new Vector3(1f, 0f, 0f);
+    public Vector3 right => Rotation * new Vector3(1f, 0f, 0f);
 
-    public Vector3 forward => Quaternion.Euler(_eulerAngles.x, _eulerAngles.y, _eulerAngles.z) * new Vector3(0f, 0f, 1f);
+    public Vector3 forward => Rotation * new Vector3(0f, 0f, 1f);
+
+    private Quaternion Rotation => Quaternion.Euler(_eulerAngles.x, _eulerAngles.y, _eulerAngles.z);
 }
 
 public class Camera : Component
