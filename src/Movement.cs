@@ -199,9 +199,9 @@ internal static class Movement
             : 0f;
         // Analog input scales the speed cap. For example, (0.5, 0) gives a wishRequest of 0.5 and
         // half the ground speed. Diagonal (1, 1) is clamped to length 1.
-        Vector2 rawInput = Vector2.ClampMagnitude(player.moveInputVector, 1f);
-        Vector3 wishDirection = player.transform.right * rawInput.x +
-                                player.transform.forward * rawInput.y;
+        Vector2 input = Vector2.ClampMagnitude(player.moveInputVector, 1f);
+        Vector3 wishDirection = player.transform.right * input.x +
+                                player.transform.forward * input.y;
         wishDirection.y = 0f;
         float wishRequest = Mathf.Min(1f, wishDirection.magnitude);
         if (wishRequest > 0.0001f)
@@ -249,7 +249,7 @@ internal static class Movement
             // Strafing in the air never loses speed. If acceleration shortened the vector, for
             // example from 10 to 9.8, it is scaled by 10/9.8 back to 10. Input without a sideways
             // part gets no such rescue.
-            if (Mathf.Abs(rawInput.x) > 0.1f && horizontalSpeed > 0.001f &&
+            if (Mathf.Abs(input.x) > 0.1f && horizontalSpeed > 0.001f &&
                 horizontalAfterAcceleration > 0.001f && horizontalAfterAcceleration < horizontalSpeed)
             {
                 float preserve = horizontalSpeed / horizontalAfterAcceleration;
@@ -260,8 +260,8 @@ internal static class Movement
             // Optional air turn assist: rotate the stored velocity in the same
             // direction the strafe input is driving, but never more than the
             // player's actual body turn this frame.
-            if (!grounded && Mathf.Abs(rawInput.x) > 0.2f && horizontalSpeed > 0.001f &&
-                bodyYawDelta * rawInput.x > 0f)
+            if (!grounded && Mathf.Abs(input.x) > 0.2f && horizontalSpeed > 0.001f &&
+                bodyYawDelta * input.x > 0f)
             {
                 // Positive yaw and positive input x both mean right, and the condition above only
                 // lets through a body turn that matches the strafe side. Heading uses Atan2(x, z)
@@ -289,7 +289,7 @@ internal static class Movement
                 "AirTrace frame={0} input={1} dt={2:0.000} bodyYawBefore={3:0.0} " +
                 "cameraYawBefore={4:0.0} wish={5} actualBefore={6} storedBefore={7} " +
                 "cap={8:0.00} projected={9:0.00} room={10:0.00} lookTurn={11:0.00} " +
-                "assist={12:0.00} storedAfter={13}", Time.frameCount, FormatInput(rawInput),
+                "assist={12:0.00} storedAfter={13}", Time.frameCount, FormatInput(input),
                 dt, bodyYaw, cameraYaw, FormatHorizontal(wishDirection), FormatHorizontal(actualBefore),
                 FormatHorizontal(storedBefore), wishSpeed, projectedBefore, wishSpeed - projectedBefore,
                 bodyYawDelta, turnAssistApplied, FormatHorizontal(_velocity));
