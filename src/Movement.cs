@@ -224,7 +224,7 @@ internal static class Movement
 
         float wishSpeed = maxGroundSpeed * Mathf.Clamp01(Plugin.AirWishSpeedFraction.Value);
         float projectedBefore = airTrace ? Vector3.Dot(_velocity, wishDirection) : 0f;
-        float bodyTurnBeforeAccel = Mathf.Atan2(_velocity.x, _velocity.z) * Mathf.Rad2Deg;
+        float headingBeforeAcceleration = Mathf.Atan2(_velocity.x, _velocity.z) * Mathf.Rad2Deg;
         float turnAssistApplied = 0f;
         // Friction is skipped while a jump is pending, so speed carried into a hop is not bled on
         // the frame of contact.
@@ -266,8 +266,8 @@ internal static class Movement
                 // Positive yaw and positive input x both mean right, and the condition above only
                 // lets through a body turn that matches the strafe side. Heading uses Atan2(x, z)
                 // to match Unity's Y euler angle.
-                float bodyTurnAfterAcceleration = Mathf.Atan2(_velocity.x, _velocity.z) * Mathf.Rad2Deg;
-                float bodyTurnCovered = Mathf.DeltaAngle(bodyTurnBeforeAccel, bodyTurnAfterAcceleration) *
+                float headingAfterAcceleration = Mathf.Atan2(_velocity.x, _velocity.z) * Mathf.Rad2Deg;
+                float bodyTurnCovered = Mathf.DeltaAngle(headingBeforeAcceleration, headingAfterAcceleration) *
                     Mathf.Sign(bodyYawDelta);
                 // This is the part of the body turn the acceleration did not already follow. For
                 // example, with a 3° turn, 1° covered and a rate of 90°/s at dt 0.02 (1.8°), the
