@@ -193,7 +193,6 @@ internal static class Movement
         }
         Vector3 actualBefore = airTrace ? player.thisController.velocity : Vector3.zero;
         Vector3 storedBefore = airTrace ? _velocity : Vector3.zero;
-        float bodyYaw = airTrace ? player.transform.eulerAngles.y : 0f;
         float cameraYaw = airTrace && player.gameplayCamera != null
             ? player.gameplayCamera.transform.eulerAngles.y
             : 0f;
@@ -290,7 +289,7 @@ internal static class Movement
                 "cameraYawBefore={4:0.0} wish={5} actualBefore={6} storedBefore={7} " +
                 "cap={8:0.00} projected={9:0.00} room={10:0.00} lookTurn={11:0.00} " +
                 "assist={12:0.00} storedAfter={13}", Time.frameCount, FormatInput(input),
-                dt, bodyYaw, cameraYaw, FormatHorizontal(wishDirection), FormatHorizontal(actualBefore),
+                dt, bodyYawBefore, cameraYaw, FormatHorizontal(wishDirection), FormatHorizontal(actualBefore),
                 FormatHorizontal(storedBefore), wishSpeed, projectedBefore, wishSpeed - projectedBefore,
                 bodyYawDelta, turnAssistApplied, FormatHorizontal(_velocity));
         }
